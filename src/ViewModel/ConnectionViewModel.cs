@@ -1,7 +1,7 @@
 using Knx.Falcon;
 using Knx.Falcon.Configuration;
 using Knx.Falcon.ManufacturerSdk;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -46,7 +46,7 @@ namespace TopologyCheckerUI.ViewModel
             _ => null
         };
 
-        public ConnectionViewModel(ConnectorParameters connectorParameters, string name, IndividualAddress? individualAddress)
+        public ConnectionViewModel(ConnectorParameters connectorParameters, string name, IndividualAddress? individualAddress = null)
         {
             _name = name;
             _individualAddress = individualAddress;

@@ -10,8 +10,8 @@ using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using TopologyCheckerUI.Properties;
 using TopologyCheckerUI.Service;
 using TopologyCheckerUI.Utilities;
@@ -216,8 +216,7 @@ class ScanLocalSegmentViewModel : ObservableObject
 
                 if (coupler0 != null)
                 {
-                    // The value recorded here is the interface's own address, not coupler0.
-                    OutboundSegmentCoupler = bus.InterfaceConfiguration.IndividualAddress;
+                    OutboundSegmentCoupler = coupler0;
                     _logger.LogInformation("Outbound Segment Coupler: {0}", OutboundSegmentCoupler);
                 }
 

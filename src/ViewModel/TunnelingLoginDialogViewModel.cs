@@ -1,5 +1,5 @@
 using Knx.Falcon.Configuration;
-using Microsoft.Toolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace TopologyCheckerUI.ViewModel;
 
