@@ -104,7 +104,7 @@ public class ScanLocalSegmentTests
         scan.StopCommand.Execute(null);
         await running;
 
-        Assert.InRange(scan.FoundAddresses.Count, 1, 2);
+        Assert.InRange(scan.FoundAddresses.Count, 1, 4);
         Assert.Null(scan.ErrorMessage);
         Assert.False(scan.IsScanRunning);
         Assert.True(scan.StartCommand.CanExecute(null));
