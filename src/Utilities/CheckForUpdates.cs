@@ -71,15 +71,18 @@ namespace TopologyCheckerUI.Utilities
                     uris.Add(prefix + "updateinfo.xml");
                 }
 
-                try
+                foreach (var task in uris.Select(uri => LookForUpdatesFromUriAsync(installedVersion, uri)).ToList())
                 {
-                    UpdateInfo updateInfo = await await Task.WhenAny(uris.Select(uri => LookForUpdatesFromUriAsync(installedVersion, uri)));
-                    if (updateInfo != null)
-                        return updateInfo;
-                }
-                catch (Exception)
-                {
-
+                    try
+                    {
+                        UpdateInfo updateInfo = await task;
+                        if (updateInfo != null)
+                            return updateInfo;
+                    }
+                    catch (Exception exc)
+                    {
+                        Logger.WarnFormat("Update info request failed: {0}", exc.GetBaseException().Message);
+                    }
                 }
                 return null;
             }

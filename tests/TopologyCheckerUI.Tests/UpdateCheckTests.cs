@@ -19,6 +19,7 @@ public class UpdateCheckTests
     private static readonly Version Older = new(0, 1);
     private static readonly Version Newer = new(Installed.Major + 1, 2, 3);
     private static string _feed = "";
+    private static bool _languageFeedMissing;
 
     static UpdateCheckTests()
     {
@@ -44,9 +45,13 @@ public class UpdateCheckTests
             await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n"));
             using var tls = new SslStream(stream);
             await tls.AuthenticateAsServerAsync(certificate);
-            await ReadHeaderAsync(tls);
-            var body = Encoding.UTF8.GetBytes(_feed);
-            await tls.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/atom+xml\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+            // The language-specific feed answers at once, the neutral one a little later.
+            var languageFeed = (await ReadHeaderAsync(tls)).Contains("/updateinfo-");
+            if (!languageFeed)
+                await Task.Delay(300);
+            var missing = languageFeed && _languageFeedMissing;
+            var body = Encoding.UTF8.GetBytes(missing ? "" : _feed);
+            await tls.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {(missing ? "404 Not Found" : "200 OK")}\r\nContent-Type: application/atom+xml\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
             await tls.WriteAsync(body);
         }
     }
@@ -100,5 +105,20 @@ public class UpdateCheckTests
         Assert.Null(main.UpdateInfo);
         Assert.False(main.IsUpdateAvailable);
         Assert.False(main.IsUpdateDownloadAvailable);
+    }
+
+    [Fact]
+    public async Task NeutralFeedIsUsedWhenTheLanguageFeedIsMissing()
+    {
+        _feed = Feed(Older, Newer);
+        _languageFeedMissing = true;
+        try
+        {
+            Assert.Equal(Newer, (await CheckForUpdates.LookForUpdatesAsync())?.Version);
+        }
+        finally
+        {
+            _languageFeedMissing = false;
+        }
     }
 }
