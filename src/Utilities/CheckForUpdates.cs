@@ -97,8 +97,9 @@ namespace TopologyCheckerUI.Utilities
         {
 
             var client = HttpClient.Value;
-            client.DefaultRequestHeaders.UserAgent.ParseAdd("TopologyChecker" + installedVersion.ToString());
-            var response = await client.GetAsync(uri);
+            using var request = new HttpRequestMessage(HttpMethod.Get, uri);
+            request.Headers.UserAgent.ParseAdd("TopologyChecker" + installedVersion.ToString());
+            using var response = await client.SendAsync(request);
             if (response.StatusCode != HttpStatusCode.OK)
             {
                 Logger.InfoFormat("Update info request({0}) failed: {1}", uri, response.StatusCode);
