@@ -212,11 +212,11 @@ class ScanLocalSegmentViewModel : ObservableObject
                 // segment.
                 network.DefaultHopCount = 0;
 
-                var coupler0 = await network.FindOutboundSegmentCouplerAsync(cancel);
+                var coupler = await network.FindOutboundSegmentCouplerAsync(cancel);
 
-                if (coupler0 != null)
+                if (coupler != null)
                 {
-                    OutboundSegmentCoupler = coupler0;
+                    OutboundSegmentCoupler = coupler;
                     _logger.LogInformation("Outbound Segment Coupler: {0}", OutboundSegmentCoupler);
                 }
 
@@ -246,12 +246,12 @@ class ScanLocalSegmentViewModel : ObservableObject
                             var frameDataOffset = 2 + args.RawMessage.Span[1];
                             if (args.RawMessage.Length == frameDataOffset + 8 && args.RawMessage.Span[frameDataOffset + 7] == 0x80)
                             {
-                                var individualAddress2 = new IndividualAddress((ushort)((args.RawMessage.Span[frameDataOffset + 4] << 8) | args.RawMessage.Span[frameDataOffset + 5]));
-                                if (Ranges.Any(r => r.Contains(individualAddress2)))
+                                var individualAddress = new IndividualAddress((ushort)((args.RawMessage.Span[frameDataOffset + 4] << 8) | args.RawMessage.Span[frameDataOffset + 5]));
+                                if (Ranges.Any(r => r.Contains(individualAddress)))
                                 {
                                     // The handler runs off the UI thread, so updates to bound
                                     // properties are posted to the dispatcher.
-                                    _ = System.Windows.Application.Current.Dispatcher.BeginInvoke(() => LastCheckedIndividualAddress = individualAddress2);
+                                    _ = System.Windows.Application.Current.Dispatcher.BeginInvoke(() => LastCheckedIndividualAddress = individualAddress);
                                 }
                             }
                         }
@@ -262,8 +262,8 @@ class ScanLocalSegmentViewModel : ObservableObject
                             var frameDataOffset = 2 + args.RawMessage.Span[1];
                             if (args.RawMessage.Length == frameDataOffset + 8 && args.RawMessage.Span[frameDataOffset + 7] == 0x81)
                             {
-                                var individualAddress2 = new IndividualAddress((ushort)((args.RawMessage.Span[frameDataOffset + 2] << 8) | args.RawMessage.Span[frameDataOffset + 3]));
-                                if (Ranges.Any(r => r.Contains(individualAddress2)))
+                                var individualAddress = new IndividualAddress((ushort)((args.RawMessage.Span[frameDataOffset + 2] << 8) | args.RawMessage.Span[frameDataOffset + 3]));
+                                if (Ranges.Any(r => r.Contains(individualAddress)))
                                 {
                                     _ = System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
                                     {
@@ -271,7 +271,7 @@ class ScanLocalSegmentViewModel : ObservableObject
                                         // FoundAddresses is changed, so the count seen here is
                                         // current.
                                         if (licensed || FoundAddresses.Count < 5)
-                                            AddFoundAddress(individualAddress2);
+                                            AddFoundAddress(individualAddress);
                                     });
                                     // The frame has been handled, so the handler stops here.
                                     return;
@@ -413,14 +413,14 @@ class ScanLocalSegmentViewModel : ObservableObject
     /// </summary>
     private static void SetMinTimeBetweenSend(KnxBus bus, TimeSpan value)
     {
-        var iceProperty = typeof(KnxBus).GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+        var connectionField = typeof(KnxBus).GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
             .FirstOrDefault(fi => fi.FieldType.Assembly == typeof(IndividualAddress).Assembly && typeof(IAsyncDisposable).IsAssignableFrom(fi.FieldType));
 
-        var ic = iceProperty?.GetValue(bus);
-        if (ic == null)
+        var connection = connectionField?.GetValue(bus);
+        if (connection == null)
             return;
 
-        var method = ic.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)
+        var method = connection.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)
              .FirstOrDefault(mi =>
                 mi.ReturnType == typeof(void)
                 && mi.GetParameters().Length == 1
@@ -429,7 +429,7 @@ class ScanLocalSegmentViewModel : ObservableObject
         if (method == null)
             return;
 
-        method.Invoke(ic, new object?[] { value });
+        method.Invoke(connection, new object?[] { value });
     }
 
     public RelayCommand StopCommand { get; }
@@ -447,9 +447,9 @@ class ScanLocalSegmentViewModel : ObservableObject
         {
             // If no file name is given, the name is asked for through the dialog service. If there
             // is no service, or the dialog returns null, nothing is written.
-            var windowsService = _serviceProvider.GetService<IDialogService>();
-            if (windowsService != null)
-                fileName = windowsService.ShowSaveFileDialog(Resources.Filter_TextFiles + "|*.txt", ".txt", null);
+            var dialogService = _serviceProvider.GetService<IDialogService>();
+            if (dialogService != null)
+                fileName = dialogService.ShowSaveFileDialog(Resources.Filter_TextFiles + "|*.txt", ".txt", null);
         }
         if (fileName != null)
         {
